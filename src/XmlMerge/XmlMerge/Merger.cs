@@ -141,7 +141,7 @@ namespace XmlMerge
 			ArrayList args2 = new ArrayList();
 			string sCommandLine = Environment.CommandLine;
 
-			MatchCollection mc = Regex.Matches(sCommandLine, @"(?:\"")?([^\""]*)(?:\"")?(?: )*");
+			MatchCollection mc = Regex.Matches(sCommandLine, @"(?:\"")?((?<=\"")[^\""]*|[^\"" ]*)(?:\"")?(?: )*");
 			string sTemp = null;
 			for (int i=0; i<mc.Count; i++) {
 				// Skip the first because they match to the process
