@@ -68,8 +68,7 @@ namespace XmlMerge
 		/// <param name="sXmlFile">the file that needs to be merged to the destination: newSrc</param>
 		protected static void AddAssemblyReferences(XmlDocument mergedConfigFile, string sXmlFile)
 		{
-			XmlNode x_TargetNode = null;
-			x_TargetNode = EnsureTargetNodeCreated(mergedConfigFile);
+			XmlNode x_TargetNode = EnsureTargetNodeCreated(mergedConfigFile);
 
 			XmlDocument xmlSrcConfigFile = new XmlDocument();
 			xmlSrcConfigFile.XmlResolver = null;
@@ -78,8 +77,7 @@ namespace XmlMerge
 			XmlNode x_SourceAssemblyBinding = SafeSelectChildNode(x_SourceNode, NODENAME_ASSEMBLYBINDING);
 
 			// Iterate through the childNodes, importing them into the destination file
-			XmlNode nextNode = null;
-			nextNode = x_SourceAssemblyBinding.FirstChild;
+			XmlNode nextNode = x_SourceAssemblyBinding.FirstChild;
 			while (nextNode != null) {
 				XmlNode importedNode = mergedConfigFile.ImportNode(nextNode, true);
 				x_TargetNode.AppendChild(importedNode);
