@@ -136,32 +136,32 @@ namespace XmlMerge
 			rsIdeDirectory = string.Empty;
 			rsXmlFile = string.Empty;
 
-			ArrayList args2 = new ArrayList();
+			ArrayList parsedArgs = new ArrayList();
 			string sCommandLine = Environment.CommandLine;
 
 			MatchCollection mc = Regex.Matches(sCommandLine, @"(?:\"")?((?<=\"")[^\""]*|[^\"" ]*)(?:\"")?(?: )*");
-			string sTemp = null;
+			string sArg = null;
 			for (int i=0; i<mc.Count; i++) {
 				// Skip the first because they match to the process
 				if(i == 0){
 					continue;
 				}
 
-				sTemp = mc[i].Groups[1].Value;
+				sArg = mc[i].Groups[1].Value;
 
-				if(i == mc.Count - 1 && (sTemp == null || sTemp.Length == 0)){
+				if(i == mc.Count - 1 && (sArg == null || sArg.Length == 0)){
 					continue;
 				}
-				args2.Add(sTemp);
+				parsedArgs.Add(sArg);
 			}
 
-			if(args2.Count >= 2){
-				rsIdeDirectory = (string) args2[0];
-				rsXmlFile = (string) args2[1];
+			if(parsedArgs.Count >= 2){
+				rsIdeDirectory = (string) parsedArgs[0];
+				rsXmlFile = (string) parsedArgs[1];
 			}
 
 
-			if(args2.Count <= 0 || rsIdeDirectory == null || rsIdeDirectory == string.Empty || rsXmlFile == null || rsXmlFile == string.Empty){
+			if(parsedArgs.Count <= 0 || rsIdeDirectory == null || rsIdeDirectory == string.Empty || rsXmlFile == null || rsXmlFile == string.Empty){
 				// invalid number of args.
 				// Print out the usage message.
 				Process currentProcess = Process.GetCurrentProcess();
